@@ -1051,7 +1051,7 @@ namespace cmall_api
                 Logging.WriteLog(string.Format("GetCode-{0}", json_code));
                 try
                 {
-                    string url = "https://api.weixin.qq.com/sns/jscode2session?appid=YOUR_APP_ID&secret=YOUR_APP_SECRET&js_code=" + json_code + "&grant_type=authorization_code";
+                    string url = ConfigurationManager.AppSettings["wechat_api"] + "/sns/jscode2session?appid=YOUR_APP_ID&secret=YOUR_APP_SECRET&js_code=" + json_code + "&grant_type=authorization_code";
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
 
                     req.Method = "GET";
@@ -1063,6 +1063,11 @@ namespace cmall_api
                     readStream.Close();
                     stream.Close();
 
+                    JToken session = JToken.Parse(str);
+                    if (session["session_key"] != null)
+                    {
+                        CacheManager.Insert(session["openid"].ToString(), session["session_key"].ToString(), 7200);
+                    }
                     string mobilep5 = "\"session_key\":\"[^\"]*\",";
                     string resultstr = Regex.Replace(str, mobilep5, "");
                     Logging.WriteLog(string.Format("GetCode-{0}", resultstr));
