@@ -14,6 +14,7 @@ stop() {
 }
 trap stop EXIT
 
+dotnet build src/CFTool -nologo -v q
 dotnet build src/CFBLL -nologo -v q
 dotnet build stubs -o run/stubs -nologo -v q
 

@@ -21,7 +21,7 @@ var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
 var app = builder.Build();
 
-string[] payFields = { "appid", "mch_id", "nonce_str", "body", "out_trade_no", "total_fee", "spbill_create_ip", "notify_url", "trade_type", "openid", "sign" };
+string[] payFields = { "appid", "mch_id", "nonce_str", "body", "detail", "out_trade_no", "total_fee", "spbill_create_ip", "notify_url", "trade_type", "openid", "sign" };
 app.MapPost("/pay/unifiedorder", async (HttpRequest request) =>
 {
     var order = XElement.Parse(await new StreamReader(request.Body).ReadToEndAsync());
