@@ -23,7 +23,7 @@ namespace CFTool
         /// <summary>
         /// 签名: 非空参数按名字排序, 拼成 k=v&amp;..., 加 &amp;key=商户密钥, MD5 大写
         /// </summary>
-        public static string Sign(IDictionary<string, string> data)
+        private static string Sign(IDictionary<string, string> data)
         {
             string text = string.Join("&", data.Where(p => !string.IsNullOrEmpty(p.Value)).OrderBy(p => p.Key, StringComparer.Ordinal)
                 .Select(p => p.Key + "=" + p.Value));

@@ -1,4 +1,5 @@
 using MySqlConnector;
+using System;
 using System.Configuration;
 using System.Data;
 
@@ -11,46 +12,41 @@ namespace CFDBTool.Common
     {
         private static readonly string connectionString = ConfigurationManager.ConnectionStrings["cmall"].ConnectionString;
 
-        private static MySqlCommand Command(MySqlConnection conn, string sql, object[] args)
+        private static T Run<T>(string sql, object[] args, Func<MySqlCommand, T> run)
         {
-            MySqlCommand cmd = new MySqlCommand(sql, conn);
-            for (int i = 0; i < args.Length; i++)
+            using (MySqlConnection conn = new MySqlConnection(connectionString))
             {
-                cmd.Parameters.AddWithValue("@p" + i, args[i]);
+                conn.Open();
+                MySqlCommand cmd = new MySqlCommand(sql, conn);
+                for (int i = 0; i < args.Length; i++)
+                {
+                    cmd.Parameters.AddWithValue("@p" + i, args[i]);
+                }
+                return run(cmd);
             }
-            return cmd;
         }
 
         public static DataTable Query(string sql, params object[] args)
         {
-            using (MySqlConnection conn = new MySqlConnection(connectionString))
+            return Run(sql, args, cmd =>
             {
-                conn.Open();
                 DataTable table = new DataTable();
-                using (MySqlDataReader reader = Command(conn, sql, args).ExecuteReader())
+                using (MySqlDataReader reader = cmd.ExecuteReader())
                 {
                     table.Load(reader);
                 }
                 return table;
-            }
+            });
         }
 
         public static int Execute(string sql, params object[] args)
         {
-            using (MySqlConnection conn = new MySqlConnection(connectionString))
-            {
-                conn.Open();
-                return Command(conn, sql, args).ExecuteNonQuery();
-            }
+            return Run(sql, args, cmd => cmd.ExecuteNonQuery());
         }
 
         public static object Scalar(string sql, params object[] args)
         {
-            using (MySqlConnection conn = new MySqlConnection(connectionString))
-            {
-                conn.Open();
-                return Command(conn, sql, args).ExecuteScalar();
-            }
+            return Run(sql, args, cmd => cmd.ExecuteScalar());
         }
     }
 }
