@@ -92,6 +92,11 @@ public class OrderTests
         Assert.Equal("红富士苹果*2", (string)main["name"]);
         Assert.Equal("张三", (string)main["receiver_name"]);
         Assert.Equal(6.25m, (decimal)Assert.Single(Api.Data("OrderInfoDetail", new { userid, orderid }))["price"]);
+
+        // an item that cannot be stored (no spuname) leaves no order behind
+        Api.Call("OrderInfoSet", new { userid, openid = "o-test", option = "add", orderentity = "{\"pay_amount\":\"1\"}",
+            items = "[{\"productid\":1,\"spuname\":\"红富士苹果\",\"spuquantity\":1,\"price\":1},{\"productid\":2,\"spuquantity\":1,\"price\":0}]" });
+        Assert.Single(Api.Data("OrderInfoList", new { userid, status = "", pagecurr = "1", key = "" }));
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using CFDBTool.Common;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Transactions;
 
 namespace CFBLL.Page
 {
@@ -113,11 +114,11 @@ namespace CFBLL.Page
             switch (option)
             {
                 case "add":
-                    return DbHelper.Execute("INSERT INTO address (userid, name, mobile, provincename, cityname, districtname, detailad)"
-                        + " VALUES (@p0, @p2, @p3, @p4, @p5, @p6, @p7)", userid, id, name, mobile, provincename, cityname, districtname, detailad);
+                    return DbHelper.Execute("INSERT INTO address (userid, name, mobile, provincename, cityname, districtname, detailad, remark)"
+                        + " VALUES (@p0, @p2, @p3, @p4, @p5, @p6, @p7, @p8)", userid, id, name, mobile, provincename, cityname, districtname, detailad, remark);
                 case "edit":
                     return DbHelper.Execute("UPDATE address SET name = @p2, mobile = @p3, provincename = @p4, cityname = @p5, districtname = @p6,"
-                        + " detailad = @p7 WHERE userid = @p0 AND id = @p1", userid, id, name, mobile, provincename, cityname, districtname, detailad);
+                        + " detailad = @p7, remark = @p8 WHERE userid = @p0 AND id = @p1", userid, id, name, mobile, provincename, cityname, districtname, detailad, remark);
                 case "delete":
                     return DbHelper.Execute("DELETE FROM address WHERE userid = @p0 AND id = @p1", userid, id);
             }
@@ -166,15 +167,19 @@ namespace CFBLL.Page
             {
                 return DbHelper.Execute("UPDATE order_main SET status = @p2 WHERE userid = @p0 AND order_sn = @p1", userid, main.order_sn, main.status);
             }
-            int id = Convert.ToInt32(DbHelper.Scalar("INSERT INTO order_main (userid, order_sn, delivery_sn, name, pay_amount, status, receiver_name,"
-                + " receiver_mobile, receiver_address) VALUES (@p0, @p1, @p2, @p3, @p4, 0, @p5, @p6, @p7); SELECT LAST_INSERT_ID()",
-                userid, main.order_sn, main.delivery_sn, main.name, main.pay_amount, main.receiver_name, main.receiver_mobile, main.receiver_address));
-            foreach (OrderItem item in items)
+            using (TransactionScope scope = new TransactionScope())
             {
-                DbHelper.Execute("INSERT INTO order_item (orderid, productid, spuname, spuquantity, price) VALUES (@p0, @p1, @p2, @p3, @p4)",
-                    id, item.productid, item.spuname, item.spuquantity, item.price);
+                int id = Convert.ToInt32(DbHelper.Scalar("INSERT INTO order_main (userid, order_sn, delivery_sn, name, pay_amount, status, receiver_name,"
+                    + " receiver_mobile, receiver_address) VALUES (@p0, @p1, @p2, @p3, @p4, 0, @p5, @p6, @p7); SELECT LAST_INSERT_ID()",
+                    userid, main.order_sn, main.delivery_sn, main.name, main.pay_amount, main.receiver_name, main.receiver_mobile, main.receiver_address));
+                foreach (OrderItem item in items)
+                {
+                    DbHelper.Execute("INSERT INTO order_item (orderid, productid, spuname, spuquantity, price) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                        id, item.productid, item.spuname, item.spuquantity, item.price);
+                }
+                scope.Complete();
+                return id;
             }
-            return id;
         }
 
         public static DataTable OrderInfoList(string userid, string status, string pagecurr, string key)

@@ -1157,7 +1157,7 @@ namespace cmall_api
 
         private bool CheckKey(String value)
         {
-            String checkkey = "YOUR_CHECK_KEY" + System.DateTime.Now.Month.ToString() + System.DateTime.Now.Day.ToString();
+            String checkkey = ConfigurationManager.AppSettings["checkkey"] + System.DateTime.Now.Month.ToString() + System.DateTime.Now.Day.ToString();
             if (checkkey.Equals(value))
             {
                 return true;
