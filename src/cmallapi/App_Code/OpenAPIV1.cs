@@ -1056,8 +1056,8 @@ namespace cmall_api
 
                     req.Method = "GET";
                     req.ContentType = "text/html;charset=utf-8";
-                    HttpWebResponse resStream = (HttpWebResponse)req.GetResponse();
-                    Stream stream = resStream.GetResponseStream();
+                    HttpWebResponse response = (HttpWebResponse)req.GetResponse();
+                    Stream stream = response.GetResponseStream();
                     StreamReader readStream = new StreamReader(stream, Encoding.UTF8);
                     string str = readStream.ReadToEnd();
                     readStream.Close();
@@ -1068,8 +1068,8 @@ namespace cmall_api
                     {
                         CacheManager.Insert(session["openid"].ToString(), session["session_key"].ToString(), 7200);
                     }
-                    string mobilep5 = "\"session_key\":\"[^\"]*\",";
-                    string resultstr = Regex.Replace(str, mobilep5, "");
+                    string session_key_pattern = "\"session_key\":\"[^\"]*\",";
+                    string resultstr = Regex.Replace(str, session_key_pattern, "");
                     Logging.WriteLog(string.Format("GetCode-{0}", resultstr));
                     CodeResultInfo<string, bool> ri = new CodeResultInfo<string, bool>(resultstr, true);
                     HttpContext.Current.Response.Write(resultstr);
@@ -1101,16 +1101,16 @@ namespace cmall_api
                     Logging.WriteLog("iv-" + iv);
                     Logging.WriteLog("openid-" + openid);
 
-                    byte[] encryptedData1 = Convert.FromBase64String(encryptedData);
+                    byte[] encryptedBytes = Convert.FromBase64String(encryptedData);
                     var aesDecryptoService = new RijndaelManaged();
                     aesDecryptoService.Key = Convert.FromBase64String(session_key);
                     aesDecryptoService.IV = Convert.FromBase64String(iv);
                     aesDecryptoService.Mode = CipherMode.CBC;
                     aesDecryptoService.Padding = PaddingMode.PKCS7;
                     var transform = aesDecryptoService.CreateDecryptor();
-                    byte[] deipherByte = transform.TransformFinalBlock(encryptedData1, 0, encryptedData1.Length);
+                    byte[] decipherByte = transform.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
 
-                    string s = Encoding.Default.GetString(deipherByte);
+                    string s = Encoding.Default.GetString(decipherByte);
                     dynamic result = JToken.Parse(s);
                     string phoneNumber = result.phoneNumber;
                     HttpContext.Current.Response.Write(phoneNumber);
