@@ -661,11 +661,11 @@ namespace cmall_api
                     
                     if ("add".Equals(option))
                     {
-                        input = WechatPay.getdata(openid, tempmain.name, tempmain.name, tempmain.order_sn,Convert.ToInt32(Convert.ToDecimal(tempmain.pay_amount) *100));
+                        input = WechatPay.getdata(openid, tempmain.name, tempmain.name, tempmain.order_sn,Convert.ToInt32(tempmain.pay_amount * 100));
                     }
                     else
                     {
-                        input = WechatPay.getdata(openid, tempmain.name, tempmain.name, tempmain.order_sn, Convert.ToInt32(Convert.ToDecimal(tempmain.pay_amount) * 100));
+                        input = WechatPay.getdata(openid, tempmain.name, tempmain.name, tempmain.order_sn, Convert.ToInt32(tempmain.pay_amount * 100));
                     }                    
                     ResultInfo<string, int, string, string> ri = new ResultInfo<string, int, string, string>("0", result , tempmain.delivery_sn, input);
                     HttpContext.Current.Response.Write(JsonHelper.ToJson(ri));
