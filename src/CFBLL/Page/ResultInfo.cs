@@ -42,14 +42,4 @@ namespace CFBLL.Page
         public T2 url;
         public ImageResultInfo(T1 state, T2 url) { this.state = state; this.url = url; }
     }
-
-    /// <summary>
-    /// 微信登录凭证结果
-    /// </summary>
-    public class CodeResultInfo<T1, T2>
-    {
-        public T1 state;
-        public T2 success;
-        public CodeResultInfo(T1 state, T2 success) { this.state = state; this.success = success; }
-    }
 }

@@ -1071,7 +1071,6 @@ namespace cmall_api
                     string session_key_pattern = "\"session_key\":\"[^\"]*\",";
                     string resultstr = Regex.Replace(str, session_key_pattern, "");
                     Logging.WriteLog(string.Format("GetCode-{0}", resultstr));
-                    CodeResultInfo<string, bool> ri = new CodeResultInfo<string, bool>(resultstr, true);
                     HttpContext.Current.Response.Write(resultstr);
                 }
                 catch (Exception ex)
